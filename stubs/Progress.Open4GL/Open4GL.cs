@@ -49,11 +49,11 @@ namespace Progress.Open4GL.Proxy
             Info = info;
         }
 
-        public string Host { get; }
-        public int Port { get; }
-        public string User { get; }
-        public string Password { get; }
-        public string Info { get; }
+        internal string Host { get; }
+        internal int Port { get; }
+        internal string User { get; }
+        internal string Password { get; }
+        internal string Info { get; }
     }
 
     public class OpenAppObject : IDisposable
